@@ -841,12 +841,15 @@ public sealed class Ro3EmuController : ILauncherController, IUiSink
             // then leaves it running.
             await StopServerAsync();
             _post(new { type = "progress", task = "Installing the update", done = 0, total = 0, unit = "none" });
-            // The launcher files are replaced while this process runs. Next, a new instance is
-            // started and this one shuts down, so the update takes effect.
+            // The launcher files are replaced while this process runs. Next, the new instance takes
+            // over and this one shuts down; a new instance that does not start is rolled back.
             await Task.Run(() => GitHubReleases.Apply(zip, SetupHome.AppDir));
             try { File.Delete(zip); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-            Process.Start(new ProcessStartInfo(_exePath) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(_exePath) });
-            Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
+            if (!await App.HandOverToAsync(_exePath))
+            {
+                EndWork();
+                PostState("error", "RO3Emu " + _appUpdate.Version.ToString(3) + " did not start, so the update was undone.");
+            }
         }
         catch (OperationCanceledException)
         {
