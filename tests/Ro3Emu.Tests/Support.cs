@@ -36,10 +36,26 @@ public abstract class LauncherTest : IDisposable
 
     public virtual void Dispose()
     {
-        foreach (var process in Process.GetProcesses().Where(p => p.ProcessName == "ro3" || p.ProcessName.StartsWith("ro3emu-server", StringComparison.Ordinal)))
+        Kill("ro3.exe");
+        Kill("ro3emu-server.exe");
+    }
+
+    /// <summary>Ends the stand-in processes of this name (scripts here, so found by their command line).</summary>
+    protected static void Kill(string name)
+    {
+        foreach (var process in Process.GetProcesses())
         {
-            process.Kill();
-            process.WaitForExit();
+            try
+            {
+                if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains("/" + name + "\0", StringComparison.Ordinal))
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                }
+            }
+            catch (IOException)
+            {
+            }
         }
     }
 
