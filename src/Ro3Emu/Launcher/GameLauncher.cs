@@ -206,8 +206,9 @@ public sealed partial class GitHubReleases
         }
         List<string> paragraphs = [.. System.Text.RegularExpressions.Regex.Split(
                 body.Replace("\r\n", "\n"), @"\n\s*\n")
+            .Where(b => !b.TrimStart().StartsWith('#'))
             .Select(b => Plain(string.Join(' ', b.Split('\n').Select(l => l.Trim()))))
-            .Where(b => b.Length > 0 && !b.StartsWith('#'))];
+            .Where(b => b.Length > 0)];
         // Without any list points, at most 6 paragraphs are used. Headings are left out.
         return [.. paragraphs.Take(6)];
     }

@@ -63,7 +63,6 @@ public sealed class Ro3EmuController : ILauncherController, IUiSink
         // The wizard's prompts have no counterpart here.
         Ui.Interactive = false;
         Ui.Sink = this;
-        GitHubReleases.DeleteLeftovers(SetupHome.AppDir);
     }
 
     public HeroImage? Hero => null;
