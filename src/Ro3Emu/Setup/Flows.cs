@@ -70,17 +70,13 @@ public static class Flows
         var http = FreePort(bind, requested.Http, 0);
         var ports = new Ports(http, FreePort(bind, requested.Game, http));
         var publicHost = host ? publicAddress ?? LanAddress() ?? "127.0.0.1" : "127.0.0.1";
-        var start = new ProcessStartInfo(exe) { UseShellExecute = false, RedirectStandardInput = true, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(exe) };
-        string[] args = ["--http-port", ports.Http.ToString(CultureInfo.InvariantCulture), "--game-port", ports.Game.ToString(CultureInfo.InvariantCulture), "--bind", bind.ToString(), "--data", SetupHome.DataDir];
-        args.ToList().ForEach(start.ArgumentList.Add);
+        List<string> args = ["--http-port", ports.Http.ToString(CultureInfo.InvariantCulture), "--game-port", ports.Game.ToString(CultureInfo.InvariantCulture), "--bind", bind.ToString(), "--data", SetupHome.DataDir];
         if (host)
         {
-            start.ArgumentList.Add("--public-address");
-            start.ArgumentList.Add(publicHost);
-            start.ArgumentList.Add("--gm");
-            start.ArgumentList.Add(string.Join(',', gms));
+            args.AddRange(["--public-address", publicHost, "--gm", string.Join(',', gms)]);
         }
-        SetupLog.Write("server: " + exe + " " + string.Join(' ', start.ArgumentList));
+        var start = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardInput = true, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(exe) };
+        SetupLog.Write("server: " + exe + " " + string.Join(' ', args));
         var process = Process.Start(start)!;
         var status = "http://127.0.0.1:" + ports.Http + "/ro3emu/status";
         for (var waited = Stopwatch.StartNew(); !await PanelLink.AnswersAsync(Http, status, CancellationToken.None); await Task.Delay(250))
