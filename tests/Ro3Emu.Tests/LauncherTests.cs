@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Ro3Emu.Launcher;
+using Ro3Emu.Patcher;
 using Ro3Emu.Setup;
 
 namespace Ro3Emu.Tests;
@@ -79,6 +80,66 @@ public sealed class LauncherTests : LauncherTest
             Assert.Equal("2026-11-05", releases[0].GetProperty("date").GetString());
         }
         Assert.Equal(2, _page.All("news").Count);
+    }
+
+    [Fact]
+    public async Task A_new_versions_first_start_shows_its_notes_once()
+    {
+        var current = typeof(Ro3EmuController).Assembly.GetName().Version!.ToString(3);
+        new UserSettings { ShortcutsAsked = true, AppNotesSeenVersion = "0.9.0" }.Save();
+        _github.Files["releases"] = JsonSerializer.SerializeToUtf8Bytes(new[] { new { tag_name = "v" + current, name = "RO3Emu " + current, body = "## Changes\n\n- Faster start\n- Join by link" } });
+        Environment.SetEnvironmentVariable("RO3EMU_RELEASES_URL", _github.Url + "releases");
+
+        foreach (var start in new[] { 1, 2 })
+        {
+            using var controller = Installed(_page.Controller);
+            await controller.HandleAsync("ready", Json("{}"));
+        }
+
+        var notes = Assert.Single(_page.All("notes"));
+        Assert.Equal(current, notes.GetProperty("version").GetString());
+        Assert.Equal(["Faster start", "Join by link"], notes.GetProperty("points").EnumerateArray().Select(p => p.GetString()));
+    }
+
+    /// <summary>Makes <paramref name="create"/> run as from an installed launcher, outside this source checkout.</summary>
+    private static T Installed<T>(Func<T> create)
+    {
+        var appDir = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", TempDir() + "/");
+        try
+        {
+            return create();
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", appDir);
+        }
+    }
+
+    [Fact]
+    public async Task The_hero_picture_is_the_named_file_else_the_repositorys_else_the_cached_one()
+    {
+        byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13];
+        byte[] jpeg = [0xFF, 0xD8, 0xFF, 0xE0, 0, 16, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1];
+        var exe = TempDir();
+        File.WriteAllText(Path.Combine(exe, "launcher.json"), """{"hero": "art.png"}""");
+        File.WriteAllBytes(Path.Combine(exe, "art.png"), png);
+        var repository = new RepositoryClient(_github.Url);
+        var offline = new RepositoryClient("http://127.0.0.1:1/");
+        var plain = LauncherConfig.Load(Path.Combine(TempDir(), "launcher.json"));
+        _github.Files["hero.jpg"] = jpeg;
+
+        var named = await HeroImage.LoadAsync(LauncherConfig.Load(Path.Combine(exe, "launcher.json")), exe, offline, CancellationToken.None);
+        var fetched = await HeroImage.LoadAsync(plain, exe, repository, CancellationToken.None);
+        var cached = await HeroImage.LoadAsync(plain, exe, offline, CancellationToken.None);
+        _github.Files["hero.jpg"] = Encoding.UTF8.GetBytes("<html>not a picture</html>");
+        var broken = await HeroImage.LoadAsync(plain, exe, repository, CancellationToken.None);
+
+        Assert.Equal("image/png", named!.ContentType);
+        Assert.Equal(png, named.Bytes);
+        Assert.Equal("image/jpeg", fetched!.ContentType);
+        Assert.Equal(jpeg, cached!.Bytes);
+        Assert.Null(broken);
     }
 
     [Fact]
