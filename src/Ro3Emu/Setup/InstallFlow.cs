@@ -17,7 +17,7 @@ internal sealed record Manifest(string? Release, List<ManifestFile> Files)
 
     /// <summary>The manifest kept in a client folder, or null when it has none.</summary>
     public static Manifest? Read(string folder) =>
-        File.Exists(System.IO.Path.Combine(folder, FileName)) ? Parse(File.ReadAllBytes(System.IO.Path.Combine(folder, FileName))) : null;
+        System.IO.Path.Combine(folder, FileName) is var path && File.Exists(path) ? Parse(File.ReadAllBytes(path)) : null;
 }
 
 /// <summary>Installs or repairs the game client from the update repository.</summary>
