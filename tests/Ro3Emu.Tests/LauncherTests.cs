@@ -90,9 +90,9 @@ public sealed class LauncherTests : LauncherTest
         _github.Files["releases"] = JsonSerializer.SerializeToUtf8Bytes(new[] { new { tag_name = "v" + current, name = "RO3Emu " + current, body = "## Changes\n\n- Faster start\n- Join by link" } });
         Environment.SetEnvironmentVariable("RO3EMU_RELEASES_URL", _github.Url + "releases");
 
-        foreach (var start in new[] { 1, 2 })
+        for (var start = 0; start < 2; start++)
         {
-            using var controller = Installed(_page.Controller);
+            using var controller = InstalledController();
             await controller.HandleAsync("ready", Json("{}"));
         }
 
@@ -101,14 +101,14 @@ public sealed class LauncherTests : LauncherTest
         Assert.Equal(["Faster start", "Join by link"], notes.GetProperty("points").EnumerateArray().Select(p => p.GetString()));
     }
 
-    /// <summary>Makes <paramref name="create"/> run as from an installed launcher, outside this source checkout.</summary>
-    private static T Installed<T>(Func<T> create)
+    /// <summary>A controller made as by an installed launcher, outside this source checkout.</summary>
+    private Ro3EmuController InstalledController()
     {
         var appDir = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
         AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", TempDir() + "/");
         try
         {
-            return create();
+            return _page.Controller();
         }
         finally
         {
