@@ -178,7 +178,7 @@ public sealed class Ro3EmuController : ILauncherController, IUiSink
             appVersion = AppVersion,
             profile = "RO3Emu",
             links = new object[] { new { label = "GitHub", href = GitHubUrl, icon = "code" }, new { label = "Discord", href = DiscordUrl, icon = "chat" } },
-            fromSource = false,
+            fromSource = _fromSource,
             release = client is null ? null : ClientLocator.InstalledRelease(client),
             address = LanAddress(),
             serverRunning = _server is not null,
@@ -904,7 +904,7 @@ public sealed class Ro3EmuController : ILauncherController, IUiSink
         // "Loading" stages count items rather than bytes, whatever unit the current work set.
         if (stage.StartsWith("Loading", StringComparison.Ordinal))
         {
-            unit = "none";
+            unit = "items";
         }
         // A rate and ETA are sampled only for byte downloads. Other stages send zeros.
         var (rate, eta) = unit == "bytes" && stage == "Downloading" ? _meter.Sample(done, total) : (0.0, 0.0);
