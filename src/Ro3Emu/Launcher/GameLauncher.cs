@@ -288,10 +288,10 @@ public sealed partial class GitHubReleases
         {
             throw new InvalidDataException($"The download has {new FileInfo(partial).Length} bytes, the release lists {asset.Size}.");
         }
-        await using (FileStream checked_ = File.OpenRead(partial))
+        await using (FileStream download = File.OpenRead(partial))
         {
             if (!string.Equals(Convert.ToHexStringLower(
-                    await System.Security.Cryptography.SHA256.HashDataAsync(checked_, ct)),
+                    await System.Security.Cryptography.SHA256.HashDataAsync(download, ct)),
                 expected, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("The download does not match the release's checksum.");
