@@ -378,7 +378,7 @@ public sealed partial class GitHubReleases
         finally
         {
             // The extraction folder is removed whether or not the update succeeded. A failure to
-            // remove it is ignored, and line 282 clears it on the next run.
+            // remove it is ignored, and the check at the top of Apply clears it on the next run.
             try { Directory.Delete(extracted, recursive: true); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
