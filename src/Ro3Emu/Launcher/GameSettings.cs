@@ -9,7 +9,7 @@ using Microsoft.Win32.SafeHandles;
 namespace Ro3Emu.Launcher;
 
 /// <summary>
-/// R3's game-settings model: the values gravity.exe reads from HKCU\Software\gravity\ro3,
+/// R3's game-settings model: the values ro3.exe reads from HKCU\Software\gravity\ro3,
 /// i.e. fullscreen/resolution and the RPTC_Volume_* set.
 /// </summary>
 public sealed class GameSettings
