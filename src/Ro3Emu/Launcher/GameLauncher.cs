@@ -386,13 +386,16 @@ public sealed partial class GitHubReleases
         }
     }
 
+    /// <summary>The folders whose `.old` files are cleared or put back: the install, server/ and client/.</summary>
+    internal static string[] LeftoverFolders(string appDir) => [appDir, Path.Combine(appDir, "server"), Path.Combine(appDir, "client")];
+
     /// <summary>Deletes what <see cref="Apply"/> set aside on an earlier run. One run
     /// later: the files are no longer in use by then.</summary>
     public static void DeleteLeftovers(string appDir)
     {
         // Only these three folders are searched, and not recursively, so `.old` files deeper in
         // the tree are left in place.
-        foreach (string directory in new[] { appDir, Path.Combine(appDir, "server"), Path.Combine(appDir, "client") })
+        foreach (string directory in LeftoverFolders(appDir))
         {
             if (!Directory.Exists(directory))
             {

@@ -12,7 +12,7 @@ public static class SelfUpdate
     public static void RollBack(string exePath)
     {
         var appDir = Path.GetDirectoryName(exePath)!;
-        foreach (var directory in new[] { appDir, Path.Combine(appDir, "server"), Path.Combine(appDir, "client") }.Where(Directory.Exists))
+        foreach (var directory in GitHubReleases.LeftoverFolders(appDir).Where(Directory.Exists))
         {
             foreach (var old in Directory.EnumerateFiles(directory, "*.old"))
             {
